@@ -32,9 +32,9 @@ namespace AzureBlobsEventHandler
         public static RfidEventHandlerMetadata GetEventHandlerMetadata(bool vendorextensionalso)
         {
             Dictionary<string, RfidEventHandlerParameterMetadata> parameters = new Dictionary<string, RfidEventHandlerParameterMetadata>();
-            parameters.Add(DataConnectionString, new RfidEventHandlerParameterMetadata(typeof(string), "Account Connection string", (object)DEFAULTCONNECTIONSTRING, false));
-            parameters.Add(ContainerName, new RfidEventHandlerParameterMetadata(typeof(string), "Container Name", (object)DEFAULTCONTAINERNAME, false));
-            parameters.Add(BlobName, new RfidEventHandlerParameterMetadata(typeof(string), "blob Name", (object)DEFAULTBLOBNAME, false));
+            parameters.Add(DataConnectionString, new RfidEventHandlerParameterMetadata(typeof(string), "Account Connection string", DEFAULTCONNECTIONSTRING, false));
+            parameters.Add(ContainerName, new RfidEventHandlerParameterMetadata(typeof(string), "Container Name", DEFAULTCONTAINERNAME, false));
+            parameters.Add(BlobName, new RfidEventHandlerParameterMetadata(typeof(string), "blob Name", DEFAULTBLOBNAME, false));
 
             RfidEventHandlerMetadata retVal = new RfidEventHandlerMetadata("Upload TagReadEvent To Azure Blob", parameters);
             return retVal;
@@ -47,15 +47,15 @@ namespace AzureBlobsEventHandler
         {
             if (parameters == null)
                 return;
-            if (parameters.ContainsKey(DataConnectionString.ToString()))
+            if (parameters.ContainsKey(DataConnectionString))
                 connectionString = (System.String)parameters[DataConnectionString];
             else
                 connectionString = DEFAULTCONNECTIONSTRING;
-            if (parameters.ContainsKey(ContainerName.ToString()))
+            if (parameters.ContainsKey(ContainerName))
                 containerName = (System.String)parameters[ContainerName];
             else
                 containerName = DEFAULTCONTAINERNAME;
-            if (parameters.ContainsKey(BlobName.ToString()))
+            if (parameters.ContainsKey(BlobName))
                 blobName = (System.String)parameters[BlobName];
             else
                 blobName = DEFAULTBLOBNAME;
