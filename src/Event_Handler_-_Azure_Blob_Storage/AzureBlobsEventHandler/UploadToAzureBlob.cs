@@ -36,8 +36,7 @@ namespace AzureBlobsEventHandler
             parameters.Add(ContainerName, new RfidEventHandlerParameterMetadata(typeof(string), "Container Name", DEFAULTCONTAINERNAME, false));
             parameters.Add(BlobName, new RfidEventHandlerParameterMetadata(typeof(string), "blob Name", DEFAULTBLOBNAME, false));
 
-            RfidEventHandlerMetadata retVal = new RfidEventHandlerMetadata("Upload TagReadEvent To Azure Blob", parameters);
-            return retVal;
+            return new RfidEventHandlerMetadata("Upload TagReadEvent To Azure Blob", parameters);
         }
 
         /// <summary>
